@@ -1,0 +1,374 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace MelneZo
+{
+    #region gallenia app launcher class
+    /// <summary>
+    /// small managed wrapper around GALLENIA app launcher
+    /// </summary>
+    public partial class mAppLauncher : IDisposable
+    {
+        unsafe private AppLauncher* m_appLauncher;
+        unsafe public mAppLauncher(String cmdline, int waitmode)
+        {
+            sbyte* outfile = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(cmdline);
+
+            AppLauncher* ptr = (AppLauncher*)Module1.@new(0x3cu);
+            try
+            {
+                if (ptr != null)
+                {
+                    m_appLauncher = Module1.ConstructAppLauncher(ptr, outfile, AppLauncher.ApplWaitMode.WAIT_FOREVER);
+                }
+                else
+                {
+                    m_appLauncher = null;
+                }
+            }
+            catch
+            {
+                Module1.delete((void*)ptr);
+                throw;
+            }
+            Marshal.FreeHGlobal((IntPtr)(void*)outfile);
+        }
+
+        unsafe public bool RunApplicationNoWait(UInt16 iShowMode)
+        {
+            bool result = Module1.RunAppLauncherNoWait(m_appLauncher, iShowMode);
+            return result;
+        }
+
+        unsafe public UInt32 GetSpawnedProcessId()
+        {
+            return *(UInt32*)((byte*)m_appLauncher + 0x20);
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+    #endregion
+
+    #region gallenia user launcher class
+    public partial class mAppLauncherAsUser : IDisposable
+    {
+        unsafe private AppLauncherAsUser* m_appLauncher;
+
+        unsafe public mAppLauncherAsUser(void* hToken, String szUserName, String szDomainName, String szPassword,
+            bool bInteractive, String cmdline, bool bForceEnableDesktopAccess, int waitmode, bool runningUnderLocalSystemAccount)
+        {
+            sbyte* username = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(szUserName);
+            sbyte* domainname = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(szDomainName);
+            sbyte* password = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(szPassword);
+            sbyte* appCmd = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(cmdline);
+
+            AppLauncherAsUser* ptr = (AppLauncherAsUser*)Module1.@new(0xa4u);
+            try
+            {
+                if (ptr != null)
+                {
+                    m_appLauncher = Module1.ConstructAppLauncherAsUser(ptr, hToken, username, domainname, password, bInteractive,
+                                    appCmd, bForceEnableDesktopAccess, AppLauncher.ApplWaitMode.WAIT_FOREVER,
+                                    runningUnderLocalSystemAccount);
+                }
+                else
+                {
+                    m_appLauncher = null;
+                }
+            }
+            catch
+            {
+                Module1.delete((void*)ptr);
+                throw;
+            }
+
+            Marshal.FreeHGlobal((IntPtr)(void*)username);
+            Marshal.FreeHGlobal((IntPtr)(void*)domainname);
+            Marshal.FreeHGlobal((IntPtr)(void*)password);
+            Marshal.FreeHGlobal((IntPtr)(void*)appCmd);
+        }
+
+        unsafe public bool RunApplicationNoWait(UInt16 iShowMode)
+        {
+            bool result = Module1.RunAppLauncherNoWait((AppLauncher*)m_appLauncher, iShowMode);
+            return result;
+        }
+
+        unsafe public UInt32 GetSpawnedProcessId()
+        {
+            return *(UInt32*)((byte*)m_appLauncher + 0x20);
+        }
+
+        unsafe public UInt32 GetErrorStatus()
+        {
+            return *(UInt32*)((byte*)m_appLauncher + 0x58);
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+    #endregion
+
+    #region gallenia node information class
+    public class mNodeInfo : IDisposable
+    {
+        public String m_nodeName;
+        public String m_domain;
+        public String m_clientVersion;
+        public String m_clientRevision;
+        public String m_platform;
+        public String m_hwAddress;
+        public String m_netAddress;
+
+        public int m_loc_regionFk;
+        public int m_loc_stateFk;
+        public int m_loc_localFk;
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bManaged)
+        {
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+    #endregion
+
+    #region gallenia master node site class
+    public class mNetSite : IDisposable
+    {
+        unsafe public mNetSite(String siteName)
+        {
+            isOpen = false;
+            m_pSite = null;
+            m_siteName = siteName;
+        }
+
+        unsafe private void CleanUp()
+        {
+            if (isOpen)
+            {
+                Module1.CloseNetworkSite(m_pSite);
+                isOpen = false;
+            }
+            NetworkSiteList* p = m_pSiteList;
+            if (p != null)
+            {
+                Module1.DeleteAllSiteEntries(p);
+                Module1.delete((void*)p);
+                m_pSiteList = null;
+            }
+        }
+
+        unsafe public void CloseSite()
+        {
+            if (isOpen)
+            {
+                Module1.CloseNetworkSite(m_pSite);
+                isOpen = false;
+            }
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bManaged)
+        {
+            if (bManaged)
+            {
+                CleanUp();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private bool isOpen;
+        private String m_siteName;
+        unsafe private NetworkSite* m_pSite;
+        unsafe private NetworkSiteList* m_pSiteList;
+    }
+    #endregion
+
+    #region gallenia discovery protocol class
+    public partial class mDiscoDeployer : IDisposable
+    {
+        unsafe public mDiscoDeployer()
+        {
+            DiscoDeployer* ptr = (DiscoDeployer*)Module1.@new(0xc0u);
+            try
+            {
+                if (ptr != null)
+                {
+                    m_discoDeployer = Module1.ConstructDiscoDeployer(ptr);
+                }
+                else
+                {
+                    m_discoDeployer = null;
+                }
+            }
+            catch
+            {
+                Module1.delete((void*)ptr);
+                throw;
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        unsafe private DiscoDeployer* m_discoDeployer;
+    }
+    #endregion
+
+    #region string convert class
+    public class StringConv : IDisposable
+    {
+        unsafe public StringConv(String @string) // marshal String to char*
+        {
+            IntPtr ptr = Marshal.StringToHGlobalAnsi(@string);
+
+            m_source = (sbyte*)(void*)ptr;
+        }
+
+        unsafe public sbyte* ToChar()
+        {
+            return m_source;
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool bManaged)
+        {
+            if (bManaged)
+            {
+                Marshal.FreeHGlobal((IntPtr)(void*)m_source);
+                m_source = null;
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        unsafe private sbyte* m_source;
+    }
+    #endregion
+
+    #region Loc_Info marshalling native-to-managed
+
+    public class mLoc_Region
+    {
+        public String m_name;
+        public int m_id;
+    }
+
+    public class mLoc_State
+    {
+        public String m_name;
+        public int m_id;
+        public int m_idRegionFk;
+    }
+
+    public class mLoc_Local
+    {
+        public String m_name;
+        public String m_code;
+        public int m_id;
+        public int m_idStateFk;
+    }
+    #endregion
+
+    #region gallenia package information class
+    public class mGalleniaPackageInfo : IDisposable
+    {
+        unsafe private GalleniaPackageInfo* m_packageInfo;
+
+        unsafe public mGalleniaPackageInfo()         // default
+        {
+            GalleniaPackageInfo* ptr = (GalleniaPackageInfo*)Module1.@new(0x44u);
+            try
+            {
+                if (ptr != null)
+                {
+                    m_packageInfo = Module1.ConstructPackageInfo(ptr);
+                }
+                else
+                {
+                    m_packageInfo = null;
+                }
+            }
+            catch
+            {
+                Module1.delete((void*)ptr);
+                throw;
+            }
+        }
+
+        public String PackageVersion()
+        {
+            return "";
+        }
+
+        unsafe private void CleanUp()
+        {
+            GalleniaPackageInfo* p = m_packageInfo;
+            if (p != null)
+            {
+                Module1.DestroyPackageInfo(p);
+                Module1.delete((void*)p);
+                m_packageInfo = null;
+            }
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool bManaged)
+        {
+            if (bManaged)
+            {
+                CleanUp();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+    #endregion
+
+    #region utils wrapper class
+    public class Utils
+    {
+        public Utils()
+        {
+        }
+
+        unsafe public static bool mGalleniaEnablePrivilege(String privilege, bool bEnable)
+        {
+            sbyte* szPrivilege = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(privilege);
+            int iEnable = (bEnable == true) ? 1 : 0;
+            bool bReturn = Module1.GalleniaEnablePrivilege(szPrivilege, iEnable != 0);
+            Marshal.FreeHGlobal((IntPtr)(void*)szPrivilege);
+            return bReturn;
+        }
+
+        unsafe public static bool mGalleniaAllowDesktopAccess(int hToken)
+        {
+            return (Module1.GalleniaAllowDesktopAccess(hToken) == 0 ? false : true);
+        }
+    }
+    #endregion
+}
