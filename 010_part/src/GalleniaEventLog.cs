@@ -400,6 +400,7 @@ namespace ZenroLix
 
 		public enum EventLogLevel
 		{
+			None = 0,
 			normal = 1,
 			classInit = 64, //Log when a class is initalized
 			debug = 128

@@ -92,7 +92,7 @@ namespace ZenroLix
 		{
 			uint fromIP_uint = ParseIP(fromIP);
 			uint toIP_uint = ParseIP(toIP);
-			if(fromIP_uint == 0 || toIP_uint == 0 || fromIP_uint > toIP_uint)
+			if(fromIP_uint == 0 || toIP_uint == 0 || (uint)IPAddress.NetworkToHostOrder((int)fromIP_uint) > (uint)IPAddress.NetworkToHostOrder((int)toIP_uint))
 				throw new Exception("Invalid arguments to IPRange Add(fromIP, toIP) method.");
 				
 			ipRanges.Add(new IPRangeEntry(fromIP_uint, toIP_uint));
@@ -214,7 +214,7 @@ namespace ZenroLix
 			if(currentIP_asLong == 0)
 				currentIP_asLong = ipR.FromIP;
 			else
-				if(currentIP_asLong < ipR.ToIP) //increment IP
+				if((uint)IPAddress.NetworkToHostOrder((int)currentIP_asLong) < (uint)IPAddress.NetworkToHostOrder((int)ipR.ToIP)) //increment IP
 				{
 					IPAddress ip = new IPAddress(currentIP_asLong);
 

@@ -44,7 +44,7 @@ namespace InfoSeeker
             Log.Log(true, "Seeking information for: {0}\r\n", m_device.ToString());
 
             // try to ping
-            pingResult = m_device.PingSaveResults(ds.GetConnection(), Seekers.AdditionalInfo);
+            pingResult = m_device.PingSaveResults(ds.GetConnection(), Seekers.InfoSeeker);
 
             if (pingResult == IPStatus.Success)
             {

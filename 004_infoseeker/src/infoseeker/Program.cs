@@ -8,6 +8,7 @@ using Constants = ZenroLix.Constants;
 
 namespace InfoSeeker
 {
+    using DravaVik = global::DravaVik.DravaVik;
     class Program : Loggable
     {
         static void Main(string[] args)
@@ -110,7 +111,7 @@ namespace InfoSeeker
 
             Log.Log("\r\nWill be seeking information for {0} devices.\r\n", devices.Count);
 
-            string strValidIPRanges = vnlsysdb.GetOptions().GetPropertyValue((int)Parameters.SeekersScope);
+            string strValidIPRanges = vnlsysdb.GetOptions().GetPropertyValue((int)VNProperties.DiscDeployProperties.IPRange);
             IPRange ipValidRanges = new IPRange(strValidIPRanges);
 
             // iterate through devices

@@ -543,7 +543,7 @@ namespace TalroLia
                 " WHERE " +
                 GalleniaUtils.BracketString(FLD_ID) + "=" + ID.ToString();
 
-                GalleniaEventLog.LogInformation(sqlCommand, GalleniaEventLog.EventLogLevel.Verbose);
+                GalleniaEventLog.LogInformation(sqlCommand, GalleniaEventLog.EventLogLevel.debug);
 
                 OleDbCommand objCommand = new OleDbCommand(sqlCommand, connection);
                 return (objCommand.ExecuteNonQuery() > 0);

@@ -6,6 +6,10 @@ namespace TalroLia
 		Computer = 1,
 		Printer = 2,
 		Router = 3,
+		NetworkDevice = 4,
+		Client = 5,
+		VECTOR_ANALYZER = 6,
+		VECTOR_ANALYZER_NDB = 7,
 	}
 
 	public enum SoftwareInstallationStatus
@@ -43,5 +47,19 @@ namespace TalroLia
 		Running = 2,
 		Reschedule = 3,
 		Delete = 4
+	}
+
+	public enum ComputerStatus
+	{
+		Not_Managed = 0,
+		Managed = 1,
+		Not_Retrievable = 5,
+		EndOfLife = 6,
+	}
+
+	public enum GeneralBool
+	{
+		False = 0,
+		True = 1,
 	}
 }

@@ -6,6 +6,7 @@ using ZenroLix;
 using TalroLia;
 using DravaVik;
 using MelneZo;
+using Constants = TalroLia.Constants;
 
 namespace DravaVik
 {
@@ -43,7 +44,7 @@ namespace DravaVik
             this.parent = parent;
         }
 
-        public void ProcessJobs()
+        public unsafe void ProcessJobs()
         {
             try
             {
@@ -77,7 +78,7 @@ namespace DravaVik
                                 if (job.CommandLine.Length > 0)
                                 {
                                     JobState job_running_state = job.GetJobRunningState();
-                                    if (job_running_state == JobState.NeedsRescheduling)
+                                    if (job_running_state == JobState.Reschedule)
                                     {
                                         db.RescheduleJob(job);
                                         job_running_state = job.GetJobRunningState();
@@ -89,8 +90,8 @@ namespace DravaVik
                                         return;
                                     }
 
-                                    if ((job_running_state == JobState.ReadyToRun) &&
-                                        (job.ScheduledToRunNow()))
+                                    if ((job_running_state == JobState.Scheduled) &&
+                                        (job.IsReadyToRun()))
                                     {
                                         Log.Log(true, String.Format("Job ID: {0} is ready to be launched.\r\n", job.ID));
 
@@ -174,7 +175,7 @@ namespace DravaVik
                                             db.UpdateJob(job);
                                         }
                                     }
-                                    else if (job.State == JobState.HasBeenRunned)
+                                    else if (job.State == JobState.Delete)
                                     {
                                         Log.Log(String.Format("Job ID: {0} has run and is to be deleted (run once).\r\n", job.ID));
                                     }
@@ -186,11 +187,11 @@ namespace DravaVik
                                     {
                                         Log.Log(String.Format("Job ID: {0} is running (Process ID: {1}).\r\n", job.ID, job.ProcessID));
                                     }
-                                    else if (job.State == JobState.NeedsRescheduling)
+                                    else if (job.State == JobState.Reschedule)
                                     {
                                         Log.Log(String.Format("Job ID: {0} needs to be rescheduled.\r\n", job.ID));
                                     }
-                                    else if (job.State == JobState.ReadyToRun)
+                                    else if (job.State == JobState.Scheduled)
                                     {
                                         Log.Log(String.Format("Job ID: {0} is scheduled to run at {1}.\r\n", job.ID,
                                                   job.AtDate.ToString(Constants.DATETIME_OUTPUT_FORMAT)));
@@ -201,7 +202,7 @@ namespace DravaVik
                             for (int i = 0; i < jobList.Count;)
                             {
                                 var job = jobList[i];
-                                if (job.State == JobState.HasBeenRunned)
+                                if (job.State == JobState.Delete)
                                 {
                                     if (db.DeleteJob(job))
                                     {
@@ -351,7 +352,7 @@ namespace DravaVik
         {
             try
             {
-                if (aJob.Reschedule() != RescheduleResult.Failure)
+                if (aJob.Reschedule() != RescheduleResult.error)
                 {
                     UpdateJob(aJob);
                     return true;

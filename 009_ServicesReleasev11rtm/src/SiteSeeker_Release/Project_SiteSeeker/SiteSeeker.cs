@@ -11,6 +11,7 @@ using ZenroLix;
 
 namespace SiteSeeker
 {
+	using DravaVik = global::DravaVik.DravaVik;
 	class ProgramSiteSeeker : ZenroLix.Loggable
 	{
 		/// <summary>

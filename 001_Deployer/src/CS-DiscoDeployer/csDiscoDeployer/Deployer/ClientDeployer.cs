@@ -9,6 +9,7 @@ using System.IO;
 
 namespace Deployer
 {
+    using DravaVik = global::DravaVik.DravaVik;
     #region ClientDeployer Class
     /// <summary>
     /// Handles deployment of Site Client to the newly discovered or upgradable devices
@@ -17,7 +18,7 @@ namespace Deployer
     class ClientDeployer : Loggable
     {
         #region Constants
-        private const string DEPLOYMENTS_LOG_FOLDER = ".\\Deployments\\";
+        private const string DEPLOYMENTS_LOG_FOLDER = "./Deployments/";
         private const int THRESHOLD_MINUTES = 5; // if Client is not visible via DeviceInfo.dtLastReached 
         // after this many minutes from deployment:status then Deployment status would go back to DISCOVERED as deployment failed.
         #endregion Constants
@@ -29,7 +30,7 @@ namespace Deployer
             {
                 DbDeviceList lDeviceList = new DbDeviceList(dbSystemDB.GetOptions());
 
-                string strSQL = "SELECT * FROM [tblDts] WHERE [" + DbDevice.FLD_STATUS + "]=" + (int)Seekers.DEVICE_STATUS_TO_BE_DEPLOYED;
+                string strSQL = "SELECT * FROM [tblDts] WHERE [" + DbDevice.FLD_STATUS + "]=" + (int)SoftwareInstallationStatus.ToBeDeployed;
                             
                 lDeviceList.LoadDevicesBySQL(dbSystemDB.DataStore.GetConnection(), strSQL);
                 return lDeviceList;
@@ -49,10 +50,10 @@ namespace Deployer
                 string netName = device.Name;
                 Log.Log("Deployer.ClientDeployer.Deploy: Checking if device is online before deploying to the device " + device.Name + "\r\n");
                 bool deployWithIP = false;
-                Boolean.TryParse(dbSystemDB.GetOptions().GetPropertyValue((int)DravaVik.OptionParams.DEPLOY_WITH_NET_ADDRESS), out deployWithIP);
+                Boolean.TryParse(dbSystemDB.GetOptions().GetPropertyValue((int)VNProperties.DiscDeployProperties.DeployUsingNetAddress), out deployWithIP);
                 if (deployWithIP)
                     netName = device.NetAddress;
-                IPStatus ipstatus = device.PingSaveResults(dbSystemDB.DataStore.GetConnection(), Seekers.DTS_DEPLOYMENT_TIMEOUTS);
+                IPStatus ipstatus = device.PingSaveResults(dbSystemDB.DataStore.GetConnection(), Seekers.Deployer);
                 if (ipstatus == IPStatus.Success)
                 {
                     string strLogFilePath = DEPLOYMENTS_LOG_FOLDER + netName;
@@ -83,15 +84,15 @@ namespace Deployer
 
                     if (result == DiscoDeployerResult.Success)
                     {
-                        device.Status = (int)DeviceDeploymentStatus.DTS_DEPLOYED;
+                        device.Status = (int)SoftwareInstallationStatus.Installed;
                     }
                     else if (result == DiscoDeployerResult.NotOnline)
                     {
-                        device.Status = (int)DeviceDeploymentStatus.DTS_TO_BE_DEPLOYED;
+                        device.Status = (int)SoftwareInstallationStatus.ToBeDeployed;
                     }
                     else
                     {
-                        device.Status = (int)DeviceDeploymentStatus.DTS_DEPLOYMENT_FAILED;
+                        device.Status = (int)SoftwareInstallationStatus.Error;
                     }
                     Log.Log("\r\nDeployer: Finished trying to deploy to device: {0}. ", device.ToString());
                     device.DeploymentTimeStamp = DateTime.Now;
@@ -111,13 +112,13 @@ namespace Deployer
         public void VerifyDeployment(DbDevice device, DravaVik db)
         {
             DbDeviceInfo devinfo = db.GetDeviceInfoByDeviceID(device.ID);
-            if (device.Status == (int)DeviceDeploymentStatus.DTS_DEPLOYED &&
+            if (device.Status == (int)SoftwareInstallationStatus.Installed &&
                 devinfo.SiteClientVersion != string.Empty)
             {
                 if ((devinfo.LastReached - device.DeploymentTimeStamp).TotalMinutes > THRESHOLD_MINUTES)
                 {
                     // deployment failed, device was not reachable
-                    device.Status = (int)DeviceDeploymentStatus.DTS_DISCOVERED;
+                    device.Status = (int)SoftwareInstallationStatus.NotInstalled;
                 }
             }
         }
@@ -125,7 +126,7 @@ namespace Deployer
         public bool ExecuteMaintenanceTasks(VNProperties options)
         {
             int iOlderThanDays = 0;
-            int.TryParse(options.GetPropertyValue((int)DravaVik.OptionParams.DEPLOYMENT_FILES_OLDER_THAN_DAYS),
+            int.TryParse(options.GetPropertyValue((int)VNProperties.DiscDeployProperties.DeleteOlderThan),
                 out iOlderThanDays);
             if (iOlderThanDays <= 0)
             {
@@ -147,7 +148,7 @@ namespace Deployer
                     Log.Log("\r\nDeleting files older than " + intOlderThanDays + " days from " + sDirName);
                     foreach (string sFile in sFiles)
                     {
-                        Log.Log("\r\nChecking file " + sFile,GalleniaEventLog.EventLogLevel.TRACE);
+                        Log.Log("\r\nChecking file " + sFile,GalleniaEventLog.EventLogLevel.debug);
                         FileInfo fInfo = new FileInfo(sFile);
                         if (fInfo.LastWriteTime < DateTime.Now.AddDays(-intOlderThanDays))
                         {
@@ -168,19 +169,19 @@ namespace Deployer
             try
             {
                 VNProperties vnProperties = dbSystemDB.GetOptions();
-                string sSiteForAutoDeloyment = vnProperties.GetPropertyValue((int)DravaVik.OptionParams.INVENTORY_SITE);
-                int iAutoDeployProfileID = int.Parse(vnProperties.GetPropertyValue((int)DravaVik.OptionParams.DEPLOYMENT_PROFILE_ID));
+                string sSiteForAutoDeloyment = vnProperties.GetPropertyValue((int)VNProperties.DiscDeployProperties.DefaultSite);
+                int iAutoDeployProfileID = int.Parse(vnProperties.GetPropertyValue((int)VNProperties.DiscDeployProperties.DefaultProfile));
                 bool bEnableAutoDeploy = false;
-                Boolean.TryParse(vnProperties.GetPropertyValue((int)DravaVik.OptionParams.ENABLE_AUTO_DEPLOY),out bEnableAutoDeploy);
+                Boolean.TryParse(vnProperties.GetPropertyValue((int)VNProperties.DiscDeployProperties.AutoDeploy),out bEnableAutoDeploy);
                 
                 if (bEnableAutoDeploy)
                 {
-                    string sTargetIPRanges = vnProperties.GetPropertyValue((int)DravaVik.OptionParams.TARGET_IP_RANGES);
+                    string sTargetIPRanges = vnProperties.GetPropertyValue((int)VNProperties.DiscDeployProperties.IPRange);
                     Log.Log("\r\nAutodeploy enabled for IP Ranges: " +
-                                        sTargetIPRanges, GalleniaEventLog.EventLogLevel.TRACE);
+                                        sTargetIPRanges, GalleniaEventLog.EventLogLevel.debug);
                     string strSQL = "SELECT * FROM [" + DbDevice.TBL_DEVICES +
-                                    "]  WHERE ([" + DbDevice.FLD_STATUS + "]=" + (int)Seekers.DEVICE_STATUS_DISCOVERED+
-                                    " OR [" + DbDevice.FLD_STATUS + "]=" + (int)Seekers.DEVICE_STATUS_DEPLOYMENT_FAILED +
+                                    "]  WHERE ([" + DbDevice.FLD_STATUS + "]=" + (int)SoftwareInstallationStatus.NotInstalled+
+                                    " OR [" + DbDevice.FLD_STATUS + "]=" + (int)SoftwareInstallationStatus.Error +
                                     ") AND ([" + DbDevice.FLD_TYPE + "]=" + GalleniaUtils.SingleQuoteStringForSQL(DeviceTypes.VECTOR_ANALYZER.ToString()) +
                                     " OR [" + DbDevice.FLD_TYPE + "]=" + GalleniaUtils.SingleQuoteStringForSQL(DeviceTypes.VECTOR_ANALYZER_NDB.ToString()) +
                                     ")";
@@ -195,14 +196,14 @@ namespace Deployer
                                 if (ipRange.IsInRange(device.NetAddress))
                                 {
                                     Log.Log("\r\nDevice candidate for auto-deployment is in the target IP Range:" +
-                                            device.NetAddress, GalleniaEventLog.EventLogLevel.TRACE);
+                                            device.NetAddress, GalleniaEventLog.EventLogLevel.debug);
                                     ScheduleOneDeployment(sSiteForAutoDeloyment, iAutoDeployProfileID, device,
                                         dbSystemDB);
                                 }
                                 else
                                 {
                                     Log.Log("\r\nDevice candidate for auto-deployment is NOT in the target IP Range:" +
-                                        device.NetAddress, GalleniaEventLog.EventLogLevel.TRACE);
+                                        device.NetAddress, GalleniaEventLog.EventLogLevel.debug);
                                 }
                             }
                             catch (Exception ex)
@@ -213,12 +214,12 @@ namespace Deployer
                     }
                     else
                     {
-                        Log.Log("\r\n\tNo candidates for auto-deployment found.", GalleniaEventLog.EventLogLevel.TRACE);
+                        Log.Log("\r\n\tNo candidates for auto-deployment found.", GalleniaEventLog.EventLogLevel.debug);
                     }
                 }
                 else
                 {
-                    Log.Log("\r\nAutodeploy is disabled", GalleniaEventLog.EventLogLevel.TRACE);
+                    Log.Log("\r\nAutodeploy is disabled", GalleniaEventLog.EventLogLevel.debug);
                 }
             }
             catch (Exception ex)
@@ -232,7 +233,7 @@ namespace Deployer
             try
             {
                 // IMPORTANT: set device's Status to TO_BE_DEPLOYED
-                device.Status = (int)DeviceDeploymentStatus.DTS_TO_BE_DEPLOYED;
+                device.Status = (int)SoftwareInstallationStatus.ToBeDeployed;
                 
                 // save VAInventory data just as it is
                 device.InventorySite = sSite;

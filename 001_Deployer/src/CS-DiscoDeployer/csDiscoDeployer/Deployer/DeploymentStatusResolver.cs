@@ -16,13 +16,14 @@ namespace Deployer
             try
             {
                 string strSQL = "UPDATE [" + DbDevice.TBL_DEVICES +
-                 "]  INNER JOIN [DeviceInfo] ON [Devices].[ID]=[DeviceInfo].[DeviceID] SET [Devices].[nStatusID] = " + (int)Seekers.DEVICE_STATUS_DISCOVERED +
+                 "]  INNER JOIN [DeviceInfo] ON [Devices].[ID]=[DeviceInfo].[DeviceID] SET [Devices].[nStatusID] = " + (int)SoftwareInstallationStatus.NotInstalled +
                  " WHERE ( [DeviceInfo].[ClientVersion] Is Null   OR [DeviceInfo].[ClientVersion]='')  AND ([DeviceInfo].[SiteClientVersion] Is Null   OR [DeviceInfo].[SiteClientVersion]='')";
 
                 strSQL = "UPDATE [" + DbDevice.TBL_DEVICES +
-                    "]  SET [" + DbDevice.FLD_STATUS + "] = " + (int)Seekers.DEVICE_STATUS_DEPLOYED +
+                    "]  SET [" + DbDevice.FLD_STATUS + "] = " + (int)SoftwareInstallationStatus.Installed +
                     " WHERE ( [" + DbDevice.FLD_CLIENT_VERSION + "] Is Not Null   AND [" + DbDevice.FLD_CLIENT_VERSION + "]<>'')  OR ([" +
                     DbDevice.FLD_SITE_CLIENT_VERSION + "] Is Not Null   AND [" + DbDevice.FLD_SITE_CLIENT_VERSION + "]<>'')";
+                RunUpdateQuery(strSQL, cnOleDB);
 
             }
             catch (Exception ex)
@@ -37,7 +38,7 @@ namespace Deployer
             {
                 OleDbCommand command = new OleDbCommand(strSQL,cnOleDB);
                 int rows = command.ExecuteNonQuery();
-                Log.Log(rows + " rows affected by sql: " + strSQL, GalleniaEventLog.EventLogLevel.TRACE);
+                Log.Log(rows + " rows affected by sql: " + strSQL, GalleniaEventLog.EventLogLevel.debug);
             }
             catch (Exception ex)
             {

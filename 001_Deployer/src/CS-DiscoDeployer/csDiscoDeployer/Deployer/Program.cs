@@ -9,6 +9,7 @@ using System.Reflection;
 
 namespace Deployer
 {
+    using DravaVik = global::DravaVik.DravaVik;
     class Program : Loggable
     {
         static void  Main(string[] args)
@@ -42,7 +43,7 @@ namespace Deployer
                 ClientDeployer.AutoScheduleDeployments(dbSystemDB);
 
                 // get inventory site - all deployments triggered from the server take place over same inventory site;
-                string strForceSite = options.GetPropertyValue((int)DravaVik.OptionParams.INVENTORY_SITE);
+                string strForceSite = options.GetPropertyValue((int)VNProperties.DiscDeployProperties.DefaultSite);
 
                 // get list of devices to be deployed;
                 DbDeviceList lDeviceList = ClientDeployer.GetDevicesToDeployList(dbSystemDB,
@@ -69,7 +70,7 @@ namespace Deployer
                         if (device.InventorySite == String.Empty)
                             device.InventorySite = strForceSite;
                         Log.Log("\r\n\r\nDeployer: Processing deployment to device: {0}. \r\n", device.ToString());
-                        if (device.Status == (int)DeviceDeploymentStatus.DTS_DEPLOYED)
+                        if (device.Status == (int)SoftwareInstallationStatus.Installed)
                         {
                             // check if deployment completed
                             ClientDeployer.VerifyDeployment(device,dbSystemDB);

@@ -11,6 +11,7 @@ using TalroLia;
 
 namespace DiscoveryManager
 {
+    using DravaVik = global::DravaVik.DravaVik;
     class Program
     {
         static void Main(string[] args)
@@ -40,7 +41,7 @@ namespace DiscoveryManager
 
                 gallenia = new DravaVik(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
-                DravaVik.JobRunner jr = new JobRunner(gallenia, Owners.MONITORING);
+                JobRunner jr = new JobRunner(gallenia, Owners.DiscoveryManager);
                 jr.ProcessJobs();
             }
             catch (Exception ex)

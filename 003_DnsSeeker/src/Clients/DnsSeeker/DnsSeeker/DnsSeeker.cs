@@ -7,6 +7,7 @@ using TalroLia;
 
 namespace DnsSeeker
 {
+    using DravaVik = global::DravaVik.DravaVik;
     public class DnsSeeker : Loggable
     {
         private DravaVik         db;
@@ -19,7 +20,7 @@ namespace DnsSeeker
                 this.db = db;
                 m_programOptions = db.GetOptions();
 
-                string sRange = m_programOptions.GetPropertyValue( VNPropertyId.DnsSeekerRange );
+                string sRange = m_programOptions.GetPropertyValue( (int)VNProperties.DiscDeployProperties.IPRange );
 
                 IPRange range = new IPRange( sRange );           
 
@@ -105,18 +106,18 @@ namespace DnsSeeker
 
                             device.Name = host.HostName;
                             device.NetAddress = sIPAddress;
-                            device.Seeker = Seekers.DnsSeeker;
+                            device.Seeker = Seekers.DnsScanner;
                             device.LastSeen = DateTime.Now;
                             device.SourceHost = Environment.MachineName;
 
-                            db.AddUpdateDevice( device, Seekers.DnsSeeker );
+                            db.AddUpdateDevice( device, Seekers.DnsScanner );
                         }
                         else
                         {
                             Loggable.Log.Log( "\r\n\tDevice already exists with that name. Pinging the device...\r\n" );
                         }
 
-                        device.PingSaveResults( db.DataStore.GetConnection(), Seekers.DnsSeeker );
+                        device.PingSaveResults( db.DataStore.GetConnection(), Seekers.DnsScanner );
                     }
                     else
                     {
@@ -145,17 +146,17 @@ namespace DnsSeeker
 
                                 device.Name = sIPAddress;
                                 device.NetAddress = sIPAddress;
-                                device.Seeker = Seekers.DnsSeeker;
+                                device.Seeker = Seekers.DnsScanner;
                                 device.LastSeen = DateTime.Now;
                                 device.SourceHost = Environment.MachineName;
                                 
-                                db.AddUpdateDevice( device, Seekers.DnsSeeker );
+                                db.AddUpdateDevice( device, Seekers.DnsScanner );
                             }
                             else
                             {
                                 Loggable.Log.Log( "Device already exists with a different name.\r\n" );
                             }
-                            device.PingSaveResults( db.DataStore.GetConnection(), Seekers.DnsSeeker );
+                            device.PingSaveResults( db.DataStore.GetConnection(), Seekers.DnsScanner );
                         }
                         else
                         {

@@ -7,6 +7,7 @@ using TalroLia;
 
 namespace DnsSeeker
 {
+    using DravaVik = global::DravaVik.DravaVik;
     class ProgramDnsSeeker : Loggable
     {
         const string LOGS_FOLDER = "DnsSeeker";

@@ -13,6 +13,8 @@ using System.Configuration.Install;
 
 namespace VectorManager
 {
+    using DravaVik = global::DravaVik.DravaVik;
+    using Constants = TalroLia.Constants;
     #region Service stuff
     public class VectorManager : ServiceBase, IParentThread
     {
@@ -117,7 +119,7 @@ namespace VectorManager
                 db = new DravaVik(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
                 // start the job runner...
-                JobRunner jobRunner = new JobRunner(db, Owners.Unknown, this);
+                JobRunner jobRunner = new JobRunner(db, Owners.VectorManager, this);
                 jobRunner.ProcessJobs();
             }
             catch (Exception e)

@@ -45,6 +45,21 @@ namespace MelneZo
             return *(UInt32*)((byte*)m_appLauncher + 0x20);
         }
 
+        unsafe public UInt32 GetExitStatus()
+        {
+            return Module1.GetAppLauncherExitStatus(m_appLauncher);
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool bManaged)
+        {
+            if (bManaged && m_appLauncher != null)
+            {
+                Module1.DestroyAppLauncher(m_appLauncher);
+                Module1.delete((void*)m_appLauncher);
+                m_appLauncher = null;
+            }
+        }
+
         public void Dispose()
         {
             this.Dispose(true);
@@ -106,6 +121,21 @@ namespace MelneZo
         unsafe public UInt32 GetErrorStatus()
         {
             return *(UInt32*)((byte*)m_appLauncher + 0x58);
+        }
+
+        unsafe public UInt32 GetExitStatus()
+        {
+            return Module1.GetAppLauncherExitStatus((AppLauncher*)m_appLauncher);
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool bManaged)
+        {
+            if (bManaged && m_appLauncher != null)
+            {
+                Module1.DestroyAppLauncher((AppLauncher*)m_appLauncher);
+                Module1.delete((void*)m_appLauncher);
+                m_appLauncher = null;
+            }
         }
 
         public void Dispose()
@@ -178,6 +208,58 @@ namespace MelneZo
             }
         }
 
+        unsafe public bool OpenSite()
+        {
+            if (!isOpen)
+            {
+                m_pSite = Module1.OpenNetworkSite(m_siteName);
+                isOpen = (m_pSite != null);
+            }
+            return isOpen;
+        }
+
+        unsafe public String GetSiteConnection()
+        {
+            return isOpen ? Module1.GetSiteConnection(m_pSite) : String.Empty;
+        }
+
+        /// <summary>
+        /// One mNodeInfo for each node of the site's database
+        /// </summary>
+        unsafe public bool GetAllNodes(ref System.Collections.ArrayList nodes)
+        {
+            if (!isOpen)
+                return false;
+            foreach (System.Data.Common.DbDataRecord record in Module1.QuerySite(m_pSite, "SELECT [NodeName], [NetAddress] FROM [Nodes]"))
+            {
+                mNodeInfo node = new mNodeInfo();
+                node.m_nodeName = record["NodeName"].ToString();
+                node.m_netAddress = record["NetAddress"].ToString();
+                nodes.Add(node);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The ids of the site's deployment profiles
+        /// </summary>
+        unsafe public bool LoadProfiles(ref System.Collections.ArrayList profiles)
+        {
+            if (!isOpen)
+                return false;
+            foreach (System.Data.Common.DbDataRecord record in Module1.QuerySite(m_pSite, "SELECT [ProfileID] FROM [DeploymentProfiles]"))
+                profiles.Add(Convert.ToInt32(record["ProfileID"]));
+            return true;
+        }
+
+        /// <summary>
+        /// The names of the sites registered on this machine
+        /// </summary>
+        public static void LoadSitesFromRegistry(ref System.Collections.ArrayList siteNames)
+        {
+            Module1.LoadSiteNames(siteNames);
+        }
+
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bManaged)
         {
             if (bManaged)
@@ -220,6 +302,15 @@ namespace MelneZo
             {
                 Module1.delete((void*)ptr);
                 throw;
+            }
+        }
+
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool bManaged)
+        {
+            if (bManaged && m_discoDeployer != null)
+            {
+                Module1.delete((void*)m_discoDeployer);
+                m_discoDeployer = null;
             }
         }
 
@@ -320,6 +411,13 @@ namespace MelneZo
         public String PackageVersion()
         {
             return "";
+        }
+
+        unsafe public void GetAdminUser(ref String user, ref String domain, ref String password)
+        {
+            user = Marshal.PtrToStringAnsi(m_packageInfo->m_adminUser);
+            domain = Marshal.PtrToStringAnsi(m_packageInfo->m_adminDomain);
+            password = Marshal.PtrToStringAnsi(m_packageInfo->m_adminPassword);
         }
 
         unsafe private void CleanUp()

@@ -10,6 +10,7 @@ using DravaVik;
 
 namespace SiteSeeker
 {
+	using DravaVik = global::DravaVik.DravaVik;
 	/// <summary>
 	/// Summary description for SiteSeeker.
 	/// </summary>
