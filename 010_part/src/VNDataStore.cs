@@ -24,8 +24,6 @@ namespace ZenroLix
         {
             m_connectionString = "Provider=" + providerType + ";Data Source=" + server + ";Initial Catalog=" + dbName +
                                  ";User ID=" + user + ";Password=" + password;
-            if (options != null && options.Length > 0)
-                m_connectionString += ";" + options;
         }
 
         public OleDbConnection GetConnection()
