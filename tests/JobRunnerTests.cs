@@ -87,12 +87,17 @@ namespace DiscoveryDeployer.Tests
 
             Process host = Suite.Start(dir, "-l:VectorManager.lock", "-d:" + dir + " VectorManager.exe", "mono-service");
             Assert.True(host.WaitForExit(30000));
-            WaitFor(() => Lines(Path.Combine(dir, "vm.txt")) == 1, 30);
-            Assert.Equal((int)JobState.Running, Suite.Value("SELECT State FROM tblJobs WHERE nID=1"));
-
             int pid = int.Parse(File.ReadAllText(Path.Combine(dir, "VectorManager.lock")).Trim());
-            Process.Start("kill", "-TERM " + pid).WaitForExit();
-            WaitFor(() => !Process.GetProcesses().Any(p => p.Id == pid), 30);
+            try
+            {
+                WaitFor(() => Lines(Path.Combine(dir, "vm.txt")) == 1, 30);
+                Assert.Equal((int)JobState.Running, Suite.Value("SELECT State FROM tblJobs WHERE nID=1"));
+            }
+            finally
+            {
+                Process.Start("kill", "-TERM " + pid).WaitForExit();
+                WaitFor(() => !Process.GetProcesses().Any(p => p.Id == pid), 30);
+            }
             Assert.Contains("Service stopped.", File.ReadAllText(Path.Combine(dir, "VectorManager.Log")));
             Assert.False(File.Exists(Path.Combine(dir, "dm.txt")));
         }
