@@ -87,6 +87,7 @@ namespace DiscoveryDeployer.Tests
 
             Process host = Suite.Start(dir, "-l:VectorManager.lock", "-d:" + dir + " VectorManager.exe", "mono-service");
             Assert.True(host.WaitForExit(30000));
+            WaitFor(() => File.Exists(Path.Combine(dir, "VectorManager.lock")) && File.ReadAllText(Path.Combine(dir, "VectorManager.lock")).Trim().Length > 0, 30);
             int pid = int.Parse(File.ReadAllText(Path.Combine(dir, "VectorManager.lock")).Trim());
             try
             {
