@@ -38,10 +38,9 @@ namespace TalroLia
 
 	public class DbDeviceInfoList : ArrayList
 	{
-		public bool LoadDeviceInfo(OleDbConnection connection)
+		public void LoadDeviceInfo(OleDbConnection connection)
 		{
 			AddRange(Read(connection, "SELECT " + Constants.SQL_ALL + " FROM " + GalleniaUtils.BracketString(DbDevice.TBL_DEVICE_INFO)));
-			return true;
 		}
 
 		internal static ArrayList Read(OleDbConnection connection, string sqlCommand)

@@ -15,10 +15,9 @@ namespace TalroLia
 			m_programOptions = programOptions;
 		}
 
-		public bool AddDevice(DbDevice aDevice)
+		public void AddDevice(DbDevice aDevice)
 		{
 			aData.Add(aDevice);
-			return true;
 		}
 
 		public int Count
