@@ -32,7 +32,7 @@ typedef struct {
     char *name;
     int32_t version_major;
     int32_t version_minor;
-    int64_t type;
+    int32_t type;
     char *comment;
     int32_t users;
     int32_t disc;

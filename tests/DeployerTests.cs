@@ -104,18 +104,19 @@ namespace DiscoveryDeployer.Tests
         }
 
         [Fact]
-        public void VerifyDeployment_reverts_a_deployment_the_site_saw_too_late()
+        public void VerifyDeployment_reverts_a_deployment_whose_client_the_site_does_not_see()
         {
             Prepare();
             DravaVik.DravaVik db = new DravaVik.DravaVik(Suite.Folder());
             DateTime deployed = new DateTime(2026, 1, 1, 12, 0, 0);
-            foreach (var check in new[] { Tuple.Create(10, SoftwareInstallationStatus.NotInstalled), Tuple.Create(2, SoftwareInstallationStatus.Installed) })
+            foreach (var check in new[] { Tuple.Create("", 2, SoftwareInstallationStatus.NotInstalled), Tuple.Create("7.1", 10, SoftwareInstallationStatus.Installed),
+                                          Tuple.Create("", 10, SoftwareInstallationStatus.Installed) })
             {
                 Suite.Sql("DELETE FROM tblDts");
-                Suite.AddDevice(1, "a", "127.0.0.2", ", VAM_Client_Version___from_Site, LastUpdated", ", '7.1', '" + deployed.AddMinutes(check.Item1).ToString("yyyy-MM-dd HH:mm:ss") + "'");
+                Suite.AddDevice(1, "a", "127.0.0.2", ", VAM_Client_Version___from_Site, LastUpdated", ", '" + check.Item1 + "', '" + deployed.AddMinutes(check.Item2).ToString("yyyy-MM-dd HH:mm:ss") + "'");
                 DbDevice device = new DbDevice(db.GetOptions()) { ID = 1, Status = 1, DeploymentTimeStamp = deployed };
                 new ClientDeployer().VerifyDeployment(device, db);
-                Assert.Equal((int)check.Item2, device.Status);
+                Assert.Equal((int)check.Item3, device.Status);
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using TalroLia;
 using Xunit;
 using ZenroLix;
@@ -15,10 +16,15 @@ namespace DiscoveryDeployer.Tests
         {
             Suite.Reset();
             string dir = Suite.Program("DnsSeeker", "3=127.0.0.1-127.0.0.3", "6=60");
+            // a device first named by its address, whose stored client and deployment data outlive its renaming by DNS
+            Suite.AddDevice(1, "127.0.0.1", "127.0.0.1", ", Last_Discovered, VAM_Client_Version, Deployment_Profile_ID, Deployment_Timestamp, Web_ID, Access_Client_Location",
+                            ", '2000-01-01 00:00:00', '7.1', 7, '2026-12-02 10:00:00', 'web-9', 1");
             Suite.Run(dir, "DnsSeeker");
 
             Assert.Equal(3, Convert.ToInt32(Suite.Value("SELECT COUNT(*) FROM tblDts")));
             Assert.Equal("localhost", Suite.Value("SELECT Name FROM tblDts WHERE Net_Address='127.0.0.1'"));
+            Assert.Equal(new object[] { "7.1", 7, new DateTime(2026, 12, 2, 10, 0, 0), "web-9", 1 },
+                         new[] { "VAM_Client_Version", "Deployment_Profile_ID", "Deployment_Timestamp", "Web_ID", "Access_Client_Location" }.Select(column => Suite.Value("SELECT " + column + " FROM tblDts WHERE nID=1")));
             foreach (string ip in new[] { "127.0.0.2", "127.0.0.3" })
             {
                 Assert.Equal(ip, Suite.Value("SELECT Name FROM tblDts WHERE Net_Address='" + ip + "'"));
@@ -47,6 +53,7 @@ namespace DiscoveryDeployer.Tests
             string dir = Suite.Program("DnsSeeker", "3=");
             Suite.Run(dir, "DnsSeeker");
             Assert.Equal(0, Convert.ToInt32(Suite.Value("SELECT COUNT(*) FROM tblDts")));
+            Assert.DoesNotContain("Exception thrown", File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "DnsSeeker")).Single()));
         }
 
         [Fact]
@@ -57,7 +64,21 @@ namespace DiscoveryDeployer.Tests
             Assert.Equal(258, new IPRange("10.0.0.1-10.0.1.2").Cast<string>().Count());
             Assert.True(new IPRange("10.0.0.1-10.0.1.2").IsInRange("10.0.1.1"));
             Assert.False(new IPRange("10.0.0.1-10.0.1.2").IsInRange("10.0.1.3"));
+            Assert.False(new IPRange("").IsInRange("10.0.0.1"));
             Assert.Throws<Exception>(() => new IPRange("10.0.1.2-10.0.0.1"));
+        }
+
+        [Fact]
+        public void GalleniaEventLog_splits_a_long_entry_into_parts_that_keep_all_its_text()
+        {
+            string dir = Suite.Folder();
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(dir, "eventlog"));
+            typeof(GalleniaEventLog).GetField("eventLog", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);   // takes the local log at its next entry
+            GalleniaEventLog.LogError(new string('a', 16300) + new string('b', 16300) + new string('c', 100));
+
+            string log = Suite.EventLog(dir);
+            foreach (string part in new[] { new string('a', 16300), new string('b', 16300), new string('c', 100), "PART #3" })
+                Assert.Contains(part, log);
         }
 
         [Fact]

@@ -74,10 +74,12 @@ namespace ZenroLix
 		{
 			try
 			{
-				RegistryKey reg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Metaquest",false);
-				Object level = reg.GetValue("EventLogLevel");
-				if (level!=null)
-					return (Int32)level;
+				using (RegistryKey reg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Metaquest",false))
+				{
+					Object level = reg.GetValue("EventLogLevel");
+					if (level!=null)
+						return (Int32)level;
+				}
 			}
 			catch {}
 			
@@ -425,11 +427,11 @@ namespace ZenroLix
                     {
                         eventLog.WriteEntry(string.Format(partIndicator, count) + overhead, entryType);
                         count++;
-                        if (count * 16300 < message.Length)
+                        if ((count - 1) * 16300 < message.Length)
                         {
-                            overhead = message.Substring((count * 16300));
+                            overhead = message.Substring(((count - 1) * 16300));
                             if (overhead.Length > 16300)
-                                overhead = message.Substring((count * 16300), 16300);
+                                overhead = message.Substring(((count - 1) * 16300), 16300);
                         }
                         else overhead = string.Empty;
                     }

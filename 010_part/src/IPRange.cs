@@ -200,8 +200,8 @@ namespace ZenroLix
 		/// <returns></returns>
 		public bool MoveNext()
 		{
-			//if we are already at the end, there's nothing to move next to...
-			if(ipRangesCurrentIndex == -2)
+			//if we are already at the end, or the range is empty, there's nothing to move next to...
+			if(ipRangesCurrentIndex == -2 || ipRanges.Count == 0)
 				return false;
 
 			if(ipRangesCurrentIndex == -1)

@@ -256,13 +256,14 @@ namespace ZenroLix
 		/// </summary>
 		public void Close()
 		{
-			if (fs != null && File.Exists(this.fileName))
+			if (fs != null && File.Exists(fs.Name))
 			{
-				FileInfo fi = new FileInfo(this.fileName);
+				FileInfo fi = new FileInfo(fs.Name);
+				fs.Close();
+				fs = null;
 				if (fi.Length == 0)
 				{
-					fs.Close();
-					File.Delete(this.fileName);
+					File.Delete(fi.FullName);
 				}
 			}
 		}

@@ -32,7 +32,7 @@ namespace ZenroLix
 					public String Name;
 				public Int32 VersionMajor;
 				public Int32 VersionMinor;
-				public Int64 Type;
+				public Int32 Type;
 				[MarshalAs(UnmanagedType.LPTStr)]
 					public String Comment;
 				public Int32 Users;

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.Data.OleDb;
 
 namespace MqDBTools404
@@ -22,8 +23,14 @@ namespace ZenroLix
         public VNDataStore(string dbName, string server, MqDBTools404.cenDataStoreType dataStoreType,
                            MqDBTools404.cenProviderType providerType, string user, string password, string options)
         {
-            m_connectionString = "Provider=" + providerType + ";Data Source=" + server + ";Initial Catalog=" + dbName +
-                                 ";User ID=" + user + ";Password=" + password;
+            // MySQL is reached through the OLE DB provider for ODBC; the builder quotes values that hold ';' or '='
+            DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
+            builder["Provider"] = "MSDASQL";
+            builder["Data Source"] = server;
+            builder["Initial Catalog"] = dbName;
+            builder["User ID"] = user;
+            builder["Password"] = password;
+            m_connectionString = builder.ConnectionString;
         }
 
         public OleDbConnection GetConnection()

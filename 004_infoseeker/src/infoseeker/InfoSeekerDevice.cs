@@ -63,7 +63,8 @@ namespace InfoSeeker
             string strWinPath;
             string strDosPath;
 
-            NetworkDrive network;
+            NetworkDrive network = null;
+            bool bMapped = false;
 
             string remoteClientPath;
 
@@ -95,6 +96,7 @@ namespace InfoSeeker
 
                 Log.Log("  Trying to map drive {0}...", network.ShareName);
                 network.MapDrive();
+                bMapped = true;
 
                 Log.Log("success.\r\n");
 
@@ -124,6 +126,10 @@ namespace InfoSeeker
             {
                 Log.Log(E + "error.\r\n");
                 result = string.Empty;
+
+                // Disconnect the network drive that was mapped before the failure
+                if (bMapped)
+                    network.UnMapDrive();
             }
 
             return result;

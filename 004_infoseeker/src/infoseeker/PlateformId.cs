@@ -58,7 +58,7 @@ namespace InfoSeeker
                     }
                     else if (majorVersion == 6 && minorVersion == 1)
                     {
-                        strWinName = "Windows Server 2008";
+                        strWinName = "Windows 7";
                     }
                 }
                 else if (majorVersion == 4 && minorVersion == 0)

@@ -39,6 +39,7 @@ namespace InfoSeeker
                         GalleniaEventLog.LogError("Invalid value specified for argument "
                                         + Constants.ARGS_ID
                                         + "\nIt should be a number representing the id of the device.");
+                        return;
                     }
                 }
                 else if (strArg.StartsWith(Constants.ARGS_NAME, StringComparison.OrdinalIgnoreCase))
@@ -52,6 +53,7 @@ namespace InfoSeeker
                 else if (strArg.StartsWith(Constants.ARGS_DEBUG_LEVEL, StringComparison.CurrentCultureIgnoreCase))
                 {
                     debugMode = true;
+                    Enum.TryParse(strArg.Substring(Constants.ARGS_DEBUG_LEVEL.Length), true, out debugLevel);
                 }
                 else if (strArg.StartsWith(Constants.ARGS_DEBUG, StringComparison.CurrentCultureIgnoreCase))
                 {

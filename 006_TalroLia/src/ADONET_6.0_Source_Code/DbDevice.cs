@@ -283,7 +283,7 @@ namespace TalroLia
                 m_netAddress = DbUtils.GetString(row[FLD_NETADDRESS]);
                 m_macAddress  = DbUtils.GetString(row[FLD_MACADDRESS]);
                 m_lastSeen = DbUtils.GetDateTime(row[FLD_LAST_DISCOVERED]);
-                m_lastPinged = DbUtils.GetDateTime(row[FLD_LAST_DISCOVERED]);
+                m_lastPinged = DbUtils.GetDateTime(row[FLD_LAST_PINGED]);
                 m_deploymentTimeStamp = DbUtils.GetDateTime(row[FLD_DEPLOYMENT_TIMESTAMP]);
                 m_type = DbUtils.GetString(row[FLD_TYPE]);
                 m_sourceHost = DbUtils.GetString(row[FLD_SOURCE_HOST]);
@@ -579,6 +579,25 @@ namespace TalroLia
                 m_status = other.m_status;
             if (other.InventorySite != null && other.InventorySite.Length > 0)
                 InventorySite = other.InventorySite;
+            // keep what only the database knows of the device: Update writes it all back
+            if (other.m_deployProfileID != int.MinValue)
+                m_deployProfileID = other.m_deployProfileID;
+            if (other.m_deploymentTimeStamp != DateTime.MinValue)
+                m_deploymentTimeStamp = other.m_deploymentTimeStamp;
+            if (other.ClientVersion.Length > 0)
+                ClientVersion = other.ClientVersion;
+            if (other.ClientLocation.Length > 0)
+                ClientLocation = other.ClientLocation;
+            if (other.LastPush.Length > 0)
+                LastPush = other.LastPush;
+            if (other.Revision.Length > 0)
+                Revision = other.Revision;
+            if (other.WebID.Length > 0)
+                WebID = other.WebID;
+            if (other.AccessClientLocation != int.MinValue)
+                AccessClientLocation = other.AccessClientLocation;
+            if (other.AccessClientRegistry != int.MinValue)
+                AccessClientRegistry = other.AccessClientRegistry;
        }
 
         #endregion
@@ -715,6 +734,7 @@ namespace TalroLia
                     // Send the ping
                     Ping ping = new Ping();
                     reply = ping.Send(m_name);
+                    ping.Dispose();
                     status = reply.Status;                    
                 }
                 catch (PingException pingException)

@@ -60,6 +60,7 @@ namespace TalroLia
 			catch(Exception exc)
 			{
 				GalleniaEventLog.LogError(exc.ToString() + ", sql:" + sqlCommand);
+				throw;
 			}
 			finally
 			{

@@ -14,6 +14,7 @@ CREATE TABLE IF NOT EXISTS tblDts (
     Net_Address VARCHAR(64),
     Mac_Address VARCHAR(64),
     Last_Discovered DATETIME NULL,
+    Last_Pinged DATETIME NULL,
     Deployment_Timestamp DATETIME NULL,
     Type VARCHAR(64),
     Source_Host VARCHAR(255),

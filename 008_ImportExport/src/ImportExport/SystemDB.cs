@@ -354,8 +354,7 @@ namespace DravaVik
             {
                 if (aJob.Reschedule() != RescheduleResult.error)
                 {
-                    UpdateJob(aJob);
-                    return true;
+                    return UpdateJob(aJob);
                 }
         
                 return false;

@@ -113,9 +113,9 @@ namespace Deployer
         {
             DbDeviceInfo devinfo = db.GetDeviceInfoByDeviceID(device.ID);
             if (device.Status == (int)SoftwareInstallationStatus.Installed &&
-                devinfo.SiteClientVersion != string.Empty)
+                devinfo.SiteClientVersion == string.Empty)
             {
-                if ((devinfo.LastReached - device.DeploymentTimeStamp).TotalMinutes > THRESHOLD_MINUTES)
+                if ((devinfo.LastReached - device.DeploymentTimeStamp).TotalMinutes <= THRESHOLD_MINUTES)
                 {
                     // deployment failed, device was not reachable
                     device.Status = (int)SoftwareInstallationStatus.NotInstalled;

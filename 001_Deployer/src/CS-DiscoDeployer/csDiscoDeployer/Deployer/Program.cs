@@ -49,7 +49,7 @@ namespace Deployer
                 DbDeviceList lDeviceList = ClientDeployer.GetDevicesToDeployList(dbSystemDB,
                     TalroLia.DbDevice.FLD_SITE);
 
-                if (lDeviceList.Count == 0)
+                if (lDeviceList == null || lDeviceList.Count == 0)
                 {
                     Log.Log("\r\nDeployer: Deployer did not find any pending deployment requests to process. \r\n");
                 }

@@ -127,6 +127,7 @@ namespace DnsSeeker
                         Ping pingSender = new Ping();
     
                         PingReply reply = pingSender.Send( sIPAddress );
+                        pingSender.Dispose();
     
                         //If ping was successful, then try now to look up the device info again.
                         if ( reply.Status == IPStatus.Success )

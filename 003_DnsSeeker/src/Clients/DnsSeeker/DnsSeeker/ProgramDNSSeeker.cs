@@ -27,7 +27,7 @@ namespace DnsSeeker
                     Directory.CreateDirectory(LOGS_FOLDER);
                 }
 
-                Log = new LogFile(LOGS_FOLDER + "/DnsSeeker-" + dtNow.ToString("yyyyMMddhhmmss") + ".log");
+                Log = new LogFile(LOGS_FOLDER + "/DnsSeeker-" + dtNow.ToString("yyyyMMddHHmmss") + ".log");
                 Log.Timestamp = false;
                 Log.Level = LogLevel.All;
 

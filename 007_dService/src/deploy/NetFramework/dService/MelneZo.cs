@@ -19,7 +19,7 @@ namespace MelneZo
             {
                 if (ptr != null)
                 {
-                    m_appLauncher = Module1.ConstructAppLauncher(ptr, outfile, AppLauncher.ApplWaitMode.WAIT_FOREVER);
+                    m_appLauncher = Module1.ConstructAppLauncher(ptr, outfile, (AppLauncher.ApplWaitMode)waitmode);
                 }
                 else
                 {
@@ -87,7 +87,7 @@ namespace MelneZo
                 if (ptr != null)
                 {
                     m_appLauncher = Module1.ConstructAppLauncherAsUser(ptr, hToken, username, domainname, password, bInteractive,
-                                    appCmd, bForceEnableDesktopAccess, AppLauncher.ApplWaitMode.WAIT_FOREVER,
+                                    appCmd, bForceEnableDesktopAccess, (AppLauncher.ApplWaitMode)waitmode,
                                     runningUnderLocalSystemAccount);
                 }
                 else
@@ -230,7 +230,10 @@ namespace MelneZo
         {
             if (!isOpen)
                 return false;
-            foreach (System.Data.Common.DbDataRecord record in Module1.QuerySite(m_pSite, "SELECT [NodeName], [NetAddress] FROM [Nodes]"))
+            System.Collections.ArrayList rows = Module1.QuerySite(m_pSite, "SELECT [NodeName], [NetAddress] FROM [Nodes]");
+            if (rows == null)
+                return false;
+            foreach (System.Data.Common.DbDataRecord record in rows)
             {
                 mNodeInfo node = new mNodeInfo();
                 node.m_nodeName = record["NodeName"].ToString();
@@ -247,7 +250,10 @@ namespace MelneZo
         {
             if (!isOpen)
                 return false;
-            foreach (System.Data.Common.DbDataRecord record in Module1.QuerySite(m_pSite, "SELECT [ProfileID] FROM [DeploymentProfiles]"))
+            System.Collections.ArrayList rows = Module1.QuerySite(m_pSite, "SELECT [ProfileID] FROM [DeploymentProfiles]");
+            if (rows == null)
+                return false;
+            foreach (System.Data.Common.DbDataRecord record in rows)
                 profiles.Add(Convert.ToInt32(record["ProfileID"]));
             return true;
         }

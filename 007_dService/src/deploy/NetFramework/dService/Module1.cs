@@ -231,7 +231,7 @@ namespace MelneZo
         }
 
         /// <summary>
-        /// Reads the rows of a query on the site's database
+        /// Reads the rows of a query on the site's database; null when the query fails
         /// </summary>
         public static ArrayList QuerySite(NetworkSite* p, String sql)
         {
@@ -246,6 +246,7 @@ namespace MelneZo
             catch (Exception e)
             {
                 GalleniaEventLog.LogError(e);
+                rows = null;
             }
             finally
             {

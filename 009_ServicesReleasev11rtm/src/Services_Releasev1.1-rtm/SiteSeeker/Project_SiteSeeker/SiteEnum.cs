@@ -78,13 +78,13 @@ namespace SiteSeeker
 								device.Update( db.DataStore.GetConnection() );
 						}
 					}
+
+					SyncSNMPDevices(siteConnStr);
 				}
 				else
 				{
 					Log.Log("... could not open.\r\n");
 				}
-				
-				SyncSNMPDevices(siteConnStr);
 				
 				site.CloseSite();
 			
