@@ -1,5 +1,5 @@
 -- The system database of the suite (DravaVik): devices, jobs and program options.
--- Load with:  mariadb < 008_ImportExport/src/ImportExport/NetDevices01_dat.sql
+-- Load with:  mariadb < DravaVik/NetDevices01_dat.sql
 CREATE DATABASE IF NOT EXISTS NetDevices01_dat;
 CREATE USER IF NOT EXISTS 'censusapplication'@'%' IDENTIFIED BY 'DB_PASSWORD_PLACEHOLDER';
 CREATE USER IF NOT EXISTS 'censusapplication'@'localhost' IDENTIFIED BY 'DB_PASSWORD_PLACEHOLDER';
