@@ -9,7 +9,6 @@ using System.IO;
 
 namespace Deployer
 {
-    using DravaVik = global::DravaVik.DravaVik;
     #region ClientDeployer Class
     /// <summary>
     /// Handles deployment of Site Client to the newly discovered or upgradable devices
@@ -24,7 +23,7 @@ namespace Deployer
         #endregion Constants
 
         #region Methods
-        public DbDeviceList GetDevicesToDeployList(DravaVik dbSystemDB, string orderByField)
+        public DbDeviceList GetDevicesToDeployList(SystemDB dbSystemDB, string orderByField)
         {
             try
             {
@@ -42,7 +41,7 @@ namespace Deployer
             return null;
         }
 
-        public void Deploy(DbDevice device, mNetSite site, DravaVik dbSystemDB)
+        public void Deploy(DbDevice device, mNetSite site, SystemDB dbSystemDB)
         {
             mDiscoDeployer deployer = new mDiscoDeployer();
             try
@@ -109,7 +108,7 @@ namespace Deployer
         }
 
         // Verify status of the device if deployment was success
-        public void VerifyDeployment(DbDevice device, DravaVik db)
+        public void VerifyDeployment(DbDevice device, SystemDB db)
         {
             DbDeviceInfo devinfo = db.GetDeviceInfoByDeviceID(device.ID);
             if (device.Status == (int)SoftwareInstallationStatus.Installed &&
@@ -164,7 +163,7 @@ namespace Deployer
 
         }
 
-        public void AutoScheduleDeployments(DravaVik dbSystemDB)
+        public void AutoScheduleDeployments(SystemDB dbSystemDB)
         {
             try
             {
@@ -228,7 +227,7 @@ namespace Deployer
             }
         }
 
-        private void ScheduleOneDeployment(string sSite,int iProfileID, DbDevice device, DravaVik db)
+        private void ScheduleOneDeployment(string sSite,int iProfileID, DbDevice device, SystemDB db)
         {
             try
             {

@@ -9,12 +9,11 @@ using System.Reflection;
 
 namespace Deployer
 {
-    using DravaVik = global::DravaVik.DravaVik;
     class Program : Loggable
     {
         static void  Main(string[] args)
         {
-            DravaVik dbSystemDB = null;
+            SystemDB dbSystemDB = null;
             try
             {
                 // create Deployer.Log command log and set default level;
@@ -30,7 +29,7 @@ namespace Deployer
                                                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss\r\n")+
                                                 "***************************************************\r\n");
                 Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                dbSystemDB = new DravaVik(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+                dbSystemDB = new SystemDB(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                 VNProperties options = dbSystemDB.GetOptions();
                 GalleniaEventLog.LogInformation("Details of deployer in file:"+ Log.FileName);
                 // create ClientDeployer object to continue processing;

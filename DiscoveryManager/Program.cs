@@ -11,12 +11,11 @@ using TalroLia;
 
 namespace DiscoveryManager
 {
-    using DravaVik = global::DravaVik.DravaVik;
     class Program
     {
         static void Main(string[] args)
         {
-            DravaVik gallenia = null;
+            SystemDB db = null;
 
             try
             {
@@ -39,9 +38,9 @@ namespace DiscoveryManager
                     ZenroLix.Loggable.Log.Log(message);
                 }
 
-                gallenia = new DravaVik(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+                db = new SystemDB(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
-                JobRunner jr = new JobRunner(gallenia, Owners.DiscoveryManager);
+                JobRunner jr = new JobRunner(db, Owners.DiscoveryManager);
                 jr.ProcessJobs();
             }
             catch (Exception ex)

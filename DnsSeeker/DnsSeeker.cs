@@ -7,13 +7,12 @@ using TalroLia;
 
 namespace DnsSeeker
 {
-    using DravaVik = global::DravaVik.DravaVik;
     public class DnsSeeker : Loggable
     {
-        private DravaVik         db;
+        private SystemDB         db;
         private VNProperties        m_programOptions;
 
-        public DnsSeeker(DravaVik db)
+        public DnsSeeker(SystemDB db)
         {
             try
             {

@@ -7,7 +7,6 @@ using TalroLia;
 
 namespace DnsSeeker
 {
-    using DravaVik = global::DravaVik.DravaVik;
     class ProgramDnsSeeker : Loggable
     {
         const string LOGS_FOLDER = "DnsSeeker";
@@ -35,7 +34,7 @@ namespace DnsSeeker
 
                 Log.Log(sHeading);
 
-                DravaVik db = new DravaVik(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+                SystemDB db = new SystemDB(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                 DnsSeeker seeker = new DnsSeeker(db);
             }
             catch (Exception ex)

@@ -13,7 +13,7 @@ namespace DravaVik
     public class JobRunner : Loggable
     {
         private IParentThread parent;
-        private DravaVik db;
+        private SystemDB db;
         private DateTime nextJobRefreshTime;
         private Owners owner;
         private TimeSpan jobRunFrequency = new TimeSpan(0, 1, 0);
@@ -31,13 +31,13 @@ namespace DravaVik
         // Constructors
         //-----------------------
 
-        public JobRunner(DravaVik db, Owners owner)
+        public JobRunner(SystemDB db, Owners owner)
         {
             this.db = db;
             this.owner = owner;
         }
 
-        public JobRunner(DravaVik db, Owners owner, IParentThread parent)
+        public JobRunner(SystemDB db, Owners owner, IParentThread parent)
         {
             this.db = db;
             this.owner = owner;
@@ -268,7 +268,7 @@ namespace DravaVik
         }
     } //---- public class JobRunner : Loggable
 
-    public class DravaVik : Loggable
+    public class SystemDB : Loggable
     {
         public VNDataStore DataStore
         {
@@ -283,7 +283,7 @@ namespace DravaVik
 
         private string _strIniFilePath;
 
-        public DravaVik(string configFilePath)
+        public SystemDB(string configFilePath)
         {
             try
             {

@@ -8,7 +8,6 @@ using Constants = ZenroLix.Constants;
 
 namespace InfoSeeker
 {
-    using DravaVik = global::DravaVik.DravaVik;
     class Program : Loggable
     {
         static void Main(string[] args)
@@ -61,7 +60,7 @@ namespace InfoSeeker
                 }
             }
 
-            DravaVik vnlsysdb = new DravaVik(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+            SystemDB vnlsysdb = new SystemDB(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
             // Setup logging
             if (debugMode)

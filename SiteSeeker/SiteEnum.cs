@@ -10,16 +10,15 @@ using DravaVik;
 
 namespace SiteSeeker
 {
-	using DravaVik = global::DravaVik.DravaVik;
 	/// <summary>
 	/// Summary description for SiteSeeker.
 	/// </summary>
 	public class SiteEnum : Loggable
 	{
 		private const string SNMP_TYPE_PRINTER = "Printer";
-		private DravaVik db;
+		private SystemDB db;
 
-		public SiteEnum(DravaVik db)
+		public SiteEnum(SystemDB db)
 		{
 			this.db = db;
 			Log.Log("Loading sites from registry...\r\n");

@@ -11,7 +11,6 @@ using ZenroLix;
 
 namespace SiteSeeker
 {
-	using DravaVik = global::DravaVik.DravaVik;
 	class ProgramSiteSeeker : ZenroLix.Loggable
 	{
 		/// <summary>
@@ -32,7 +31,7 @@ namespace SiteSeeker
 				Log.Log(text);
 
 				string vamInstallDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-				DravaVik db = new DravaVik(vamInstallDir);
+				SystemDB db = new SystemDB(vamInstallDir);
 				SiteEnum seek = new SiteEnum(db);
 			}
 			catch(Exception e)

@@ -13,7 +13,6 @@ using System.Configuration.Install;
 
 namespace VectorManager
 {
-    using DravaVik = global::DravaVik.DravaVik;
     using Constants = TalroLia.Constants;
     #region Service stuff
     public class VectorManager : ServiceBase, IParentThread
@@ -21,7 +20,7 @@ namespace VectorManager
         #region Data members...
 
         private System.ComponentModel.IContainer components;
-        private DravaVik db;
+        private SystemDB db;
 
         public static readonly string VectorManagerServiceName = "VectorManager";
         public static readonly string VectorManagerDisplayName = "Vector Asset Management Service";
@@ -116,7 +115,7 @@ namespace VectorManager
                 }
 
                 // connect to the system DB
-                db = new DravaVik(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+                db = new SystemDB(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
                 // start the job runner...
                 JobRunner jobRunner = new JobRunner(db, Owners.VectorManager, this);

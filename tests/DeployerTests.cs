@@ -73,10 +73,10 @@ namespace DiscoveryDeployer.Tests
             Suite.AddDevice(4, "d", "127.0.0.4", ", Type, nSubstateID", ", 'Computer', 0");
             Suite.AddDevice(5, "e", "127.0.0.5", ", Type, nSubstateID", ", 'VECTOR_ANALYZER', 1");
 
-            new ClientDeployer().AutoScheduleDeployments(new DravaVik.DravaVik(Suite.Folder("1=" + Site, "2=7", "3=127.0.0.1-127.0.0.5", "5=False")));
+            new ClientDeployer().AutoScheduleDeployments(new DravaVik.SystemDB(Suite.Folder("1=" + Site, "2=7", "3=127.0.0.1-127.0.0.5", "5=False")));
             Assert.Equal(0, Status(1));
 
-            new ClientDeployer().AutoScheduleDeployments(new DravaVik.DravaVik(Suite.Folder("1=" + Site, "2=7", "3=127.0.0.1-127.0.0.5", "5=True")));
+            new ClientDeployer().AutoScheduleDeployments(new DravaVik.SystemDB(Suite.Folder("1=" + Site, "2=7", "3=127.0.0.1-127.0.0.5", "5=True")));
             Assert.Equal(new object[] { 2, 2, 0, 0, 1 }, new[] { Status(1), Status(2), Status(3), Status(4), Status(5) });
             Assert.Equal(Site, Suite.Value("SELECT Inventory_Site FROM tblDts WHERE nID=2"));
             Assert.Equal(7, Suite.Value("SELECT Deployment_Profile_ID FROM tblDts WHERE nID=2"));
@@ -87,7 +87,7 @@ namespace DiscoveryDeployer.Tests
         {
             Prepare();
             Environment.CurrentDirectory = Suite.Folder();
-            DravaVik.DravaVik db = new DravaVik.DravaVik(Suite.Folder("8=True"));
+            DravaVik.SystemDB db = new DravaVik.SystemDB(Suite.Folder("8=True"));
             mNetSite site = new mNetSite(Site);
             Assert.True(site.OpenSite());
 
@@ -107,7 +107,7 @@ namespace DiscoveryDeployer.Tests
         public void VerifyDeployment_reverts_a_deployment_whose_client_the_site_does_not_see()
         {
             Prepare();
-            DravaVik.DravaVik db = new DravaVik.DravaVik(Suite.Folder());
+            DravaVik.SystemDB db = new DravaVik.SystemDB(Suite.Folder());
             DateTime deployed = new DateTime(2026, 1, 1, 12, 0, 0);
             foreach (var check in new[] { Tuple.Create("", 2, SoftwareInstallationStatus.NotInstalled), Tuple.Create("7.1", 10, SoftwareInstallationStatus.Installed),
                                           Tuple.Create("", 10, SoftwareInstallationStatus.Installed) })

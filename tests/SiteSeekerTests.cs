@@ -44,7 +44,7 @@ namespace DiscoveryDeployer.Tests
             Suite.Reset();
             Suite.AddDevice(1, "dev1", "127.0.0.1");
             Suite.AddDevice(2, "dev2.corp.local", "127.0.0.2");
-            DravaVik.DravaVik db = new DravaVik.DravaVik(Suite.Folder());
+            DravaVik.SystemDB db = new DravaVik.SystemDB(Suite.Folder());
 
             Assert.Equal(1, db.GetDeviceByVAMNode(new mNodeInfo { m_nodeName = "dev1.corp.local", m_netAddress = "127.0.0.1" }).ID);
             Assert.Equal(2, db.GetDeviceByVAMNode(new mNodeInfo { m_nodeName = "DEV2", m_netAddress = "127.0.0.2" }).ID);
