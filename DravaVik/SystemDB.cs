@@ -291,7 +291,7 @@ namespace DravaVik
                 _strIniFilePath = Path.Combine(configFilePath, DISC_DEPLOY_INI_FILE);
                 GalleniaEventLog.LogInformation("Preparing to load the configuration file " + _strIniFilePath);
                 GetOptions();
-                strServer = GetOptions().GetPropertyValue(7);
+                strServer = GetOptions().GetPropertyValue((int)VNProperties.DiscDeployProperties.ServerLocation);
                 m_dsNetDevices     = new VNDataStore(DEFAULT_SYSTEM_DB, strServer, MqDBTools404.cenDataStoreType.kTypeMySQL5,
                                                      MqDBTools404.cenProviderType.kProviderMySQLi, 
                                                      "censusapplication", "DB_PASSWORD_PLACEHOLDER", "");

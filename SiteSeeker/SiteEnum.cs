@@ -53,11 +53,11 @@ namespace SiteSeeker
 							// check the status for updates
 							bool bChange = false;
 
-							if( device.Status != 1
-								&& device.Status != 2
-								&& device.Status != 4 )
+							if( device.Status != (int)SoftwareInstallationStatus.Installed
+								&& device.Status != (int)SoftwareInstallationStatus.ToBeDeployed
+								&& device.Status != (int)SoftwareInstallationStatus.Error )
 							{
-								device.Status = 1;
+								device.Status = (int)SoftwareInstallationStatus.Installed;
 								bChange = true;
 							}
 							

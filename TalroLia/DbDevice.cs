@@ -260,7 +260,7 @@ namespace TalroLia
         {
             m_programOptions = programOptions;
             int refreshInterval = 0;
-            int.TryParse(programOptions.GetPropertyValue(6), out refreshInterval);
+            int.TryParse(programOptions.GetPropertyValue((int)VNProperties.DiscDeployProperties.RefreshInterval), out refreshInterval);
             if (refreshInterval > 0)
             {
                 m_RefreshInterval = refreshInterval;
@@ -703,15 +703,15 @@ namespace TalroLia
             string strStatus = "";
             switch (m_status)
             {
-                case 4:
+                case (int)SoftwareInstallationStatus.Error:
                     strStatus = "Error during installation"; break;
-                case 3:
+                case (int)SoftwareInstallationStatus.DeploymentInProgress:
                     strStatus = "Installation in progress"; break;
-                case 1:
+                case (int)SoftwareInstallationStatus.Installed:
                     strStatus = "Installed"; break;
-                case 2:
+                case (int)SoftwareInstallationStatus.ToBeDeployed:
                     strStatus = "Installation scheduled"; break;
-                case 0:
+                case (int)SoftwareInstallationStatus.NotInstalled:
                     strStatus = "Not installed"; break;
                 default:
                     strStatus = "-- N/A --";
