@@ -48,8 +48,7 @@ namespace DravaVik
         {
             try
             {
-                Assembly SampleAssembly = Assembly.GetExecutingAssembly();
-                string EXEDirectory = Path.GetDirectoryName(SampleAssembly.Location);
+                string EXEDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 DbJobList jobList = null;
                 do

@@ -12,7 +12,7 @@ namespace MelneZo
         unsafe private AppLauncher* m_appLauncher;
         unsafe public mAppLauncher(String cmdline, int waitmode)
         {
-            sbyte* outfile = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(cmdline);
+            sbyte* outfile = (sbyte*)Marshal.StringToHGlobalAnsi(cmdline);
 
             AppLauncher* ptr = (AppLauncher*)Module1.@new(0x3cu);
             try
@@ -28,21 +28,20 @@ namespace MelneZo
             }
             catch
             {
-                Module1.delete((void*)ptr);
+                Module1.delete(ptr);
                 throw;
             }
-            Marshal.FreeHGlobal((IntPtr)(void*)outfile);
+            Marshal.FreeHGlobal((IntPtr)outfile);
         }
 
         unsafe public bool RunApplicationNoWait(UInt16 iShowMode)
         {
-            bool result = Module1.RunAppLauncherNoWait(m_appLauncher, iShowMode);
-            return result;
+            return Module1.RunAppLauncherNoWait(m_appLauncher, iShowMode);
         }
 
         unsafe public UInt32 GetSpawnedProcessId()
         {
-            return *(UInt32*)((byte*)m_appLauncher + 0x20);
+            return m_appLauncher->m_processId;
         }
 
         unsafe public UInt32 GetExitStatus()
@@ -55,7 +54,7 @@ namespace MelneZo
             if (bManaged && m_appLauncher != null)
             {
                 Module1.DestroyAppLauncher(m_appLauncher);
-                Module1.delete((void*)m_appLauncher);
+                Module1.delete(m_appLauncher);
                 m_appLauncher = null;
             }
         }
@@ -76,10 +75,10 @@ namespace MelneZo
         unsafe public mAppLauncherAsUser(void* hToken, String szUserName, String szDomainName, String szPassword,
             bool bInteractive, String cmdline, bool bForceEnableDesktopAccess, int waitmode, bool runningUnderLocalSystemAccount)
         {
-            sbyte* username = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(szUserName);
-            sbyte* domainname = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(szDomainName);
-            sbyte* password = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(szPassword);
-            sbyte* appCmd = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(cmdline);
+            sbyte* username = (sbyte*)Marshal.StringToHGlobalAnsi(szUserName);
+            sbyte* domainname = (sbyte*)Marshal.StringToHGlobalAnsi(szDomainName);
+            sbyte* password = (sbyte*)Marshal.StringToHGlobalAnsi(szPassword);
+            sbyte* appCmd = (sbyte*)Marshal.StringToHGlobalAnsi(cmdline);
 
             AppLauncherAsUser* ptr = (AppLauncherAsUser*)Module1.@new(0xa4u);
             try
@@ -97,30 +96,29 @@ namespace MelneZo
             }
             catch
             {
-                Module1.delete((void*)ptr);
+                Module1.delete(ptr);
                 throw;
             }
 
-            Marshal.FreeHGlobal((IntPtr)(void*)username);
-            Marshal.FreeHGlobal((IntPtr)(void*)domainname);
-            Marshal.FreeHGlobal((IntPtr)(void*)password);
-            Marshal.FreeHGlobal((IntPtr)(void*)appCmd);
+            Marshal.FreeHGlobal((IntPtr)username);
+            Marshal.FreeHGlobal((IntPtr)domainname);
+            Marshal.FreeHGlobal((IntPtr)password);
+            Marshal.FreeHGlobal((IntPtr)appCmd);
         }
 
         unsafe public bool RunApplicationNoWait(UInt16 iShowMode)
         {
-            bool result = Module1.RunAppLauncherNoWait((AppLauncher*)m_appLauncher, iShowMode);
-            return result;
+            return Module1.RunAppLauncherNoWait((AppLauncher*)m_appLauncher, iShowMode);
         }
 
         unsafe public UInt32 GetSpawnedProcessId()
         {
-            return *(UInt32*)((byte*)m_appLauncher + 0x20);
+            return m_appLauncher->m_launcher.m_processId;
         }
 
         unsafe public UInt32 GetErrorStatus()
         {
-            return *(UInt32*)((byte*)m_appLauncher + 0x58);
+            return m_appLauncher->m_errorStatus;
         }
 
         unsafe public UInt32 GetExitStatus()
@@ -133,7 +131,7 @@ namespace MelneZo
             if (bManaged && m_appLauncher != null)
             {
                 Module1.DestroyAppLauncher((AppLauncher*)m_appLauncher);
-                Module1.delete((void*)m_appLauncher);
+                Module1.delete(m_appLauncher);
                 m_appLauncher = null;
             }
         }
@@ -190,11 +188,10 @@ namespace MelneZo
                 Module1.CloseNetworkSite(m_pSite);
                 isOpen = false;
             }
-            NetworkSiteList* p = m_pSiteList;
-            if (p != null)
+            if (m_pSiteList != null)
             {
-                Module1.DeleteAllSiteEntries(p);
-                Module1.delete((void*)p);
+                Module1.DeleteAllSiteEntries(m_pSiteList);
+                Module1.delete(m_pSiteList);
                 m_pSiteList = null;
             }
         }
@@ -306,7 +303,7 @@ namespace MelneZo
             }
             catch
             {
-                Module1.delete((void*)ptr);
+                Module1.delete(ptr);
                 throw;
             }
         }
@@ -315,7 +312,7 @@ namespace MelneZo
         {
             if (bManaged && m_discoDeployer != null)
             {
-                Module1.delete((void*)m_discoDeployer);
+                Module1.delete(m_discoDeployer);
                 m_discoDeployer = null;
             }
         }
@@ -335,9 +332,7 @@ namespace MelneZo
     {
         unsafe public StringConv(String @string) // marshal String to char*
         {
-            IntPtr ptr = Marshal.StringToHGlobalAnsi(@string);
-
-            m_source = (sbyte*)(void*)ptr;
+            m_source = (sbyte*)Marshal.StringToHGlobalAnsi(@string);
         }
 
         unsafe public sbyte* ToChar()
@@ -349,7 +344,7 @@ namespace MelneZo
         {
             if (bManaged)
             {
-                Marshal.FreeHGlobal((IntPtr)(void*)m_source);
+                Marshal.FreeHGlobal((IntPtr)m_source);
                 m_source = null;
             }
         }
@@ -409,7 +404,7 @@ namespace MelneZo
             }
             catch
             {
-                Module1.delete((void*)ptr);
+                Module1.delete(ptr);
                 throw;
             }
         }
@@ -428,11 +423,10 @@ namespace MelneZo
 
         unsafe private void CleanUp()
         {
-            GalleniaPackageInfo* p = m_packageInfo;
-            if (p != null)
+            if (m_packageInfo != null)
             {
-                Module1.DestroyPackageInfo(p);
-                Module1.delete((void*)p);
+                Module1.DestroyPackageInfo(m_packageInfo);
+                Module1.delete(m_packageInfo);
                 m_packageInfo = null;
             }
         }
@@ -462,16 +456,15 @@ namespace MelneZo
 
         unsafe public static bool mGalleniaEnablePrivilege(String privilege, bool bEnable)
         {
-            sbyte* szPrivilege = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(privilege);
-            int iEnable = (bEnable == true) ? 1 : 0;
-            bool bReturn = Module1.GalleniaEnablePrivilege(szPrivilege, iEnable != 0);
-            Marshal.FreeHGlobal((IntPtr)(void*)szPrivilege);
+            sbyte* szPrivilege = (sbyte*)Marshal.StringToHGlobalAnsi(privilege);
+            bool bReturn = Module1.GalleniaEnablePrivilege(szPrivilege, bEnable);
+            Marshal.FreeHGlobal((IntPtr)szPrivilege);
             return bReturn;
         }
 
         unsafe public static bool mGalleniaAllowDesktopAccess(int hToken)
         {
-            return (Module1.GalleniaAllowDesktopAccess(hToken) == 0 ? false : true);
+            return Module1.GalleniaAllowDesktopAccess(hToken) != 0;
         }
     }
     #endregion

@@ -484,7 +484,7 @@ namespace TalroLia
                                  GalleniaUtils.SingleQuoteStringForSQL(m_netAddress) + ", " +
                                  GalleniaUtils.SingleQuoteStringForSQL(m_macAddress) + ", " +
                                  GalleniaUtils.SingleQuoteStringForSQL(m_sourceHost) + ", " +
-                                 GalleniaUtils.SingleQuoteStringForSQL(m_type.ToString()) + ", " +
+                                 GalleniaUtils.SingleQuoteStringForSQL(m_type) + ", " +
                                  m_status);
 
                 objCommand = new OleDbCommand(sqlCommand, connection);
@@ -521,7 +521,7 @@ namespace TalroLia
                 GalleniaUtils.BracketString(FLD_LAST_DISCOVERED) + "=" + DbUtils.DateTimeToString_SQL(m_lastSeen) + "," +
 
                 //*** We also override the type because we want to re-evaluate/display the latest status later.
-                GalleniaUtils.BracketString(FLD_TYPE) + "=" + GalleniaUtils.SingleQuoteStringForSQL(m_type.ToString()) + "," +
+                GalleniaUtils.BracketString(FLD_TYPE) + "=" + GalleniaUtils.SingleQuoteStringForSQL(m_type) + "," +
                 GalleniaUtils.BracketString(FLD_SOURCE_HOST) + "=" + GalleniaUtils.SingleQuoteStringForSQL(m_sourceHost) + "," +
                 GalleniaUtils.BracketString(Constants.FLD_SHOW_IN_SUMMARY) + "=" + GalleniaUtils.SingleQuoteStringForSQL("-1") + "," +
 

@@ -138,10 +138,9 @@ namespace ZenroLix
 				Marshal.FreeCoTaskMem(pReturnedString);
 				return null;
 			}
-			string local = Marshal.PtrToStringAnsi(pReturnedString, bytesReturned).ToString(); 
+			string local = Marshal.PtrToStringAnsi(pReturnedString, bytesReturned);
 			Marshal.FreeCoTaskMem(pReturnedString);
-			string [] tmp = local.Substring(0, local.Length - 1).Split(new char[1]{'\0'}); 
-			return tmp;
+			return local.Substring(0, local.Length - 1).Split(new char[1]{'\0'});
 		}
         #endregion
     }

@@ -103,12 +103,8 @@ namespace ZenroLix
         /// </returns>
 		private bool UseIniFile()
 		{
-			bool ret = false;
-
 			//If a file name was set and it exists...
-			ret = ((_strIniFile != null) && System.IO.File.Exists(_strIniFile));
-
-			return ret;
+			return ((_strIniFile != null) && System.IO.File.Exists(_strIniFile));
 		}
 	
 		/// <summary>
