@@ -144,7 +144,7 @@ namespace DravaVik
                                                     true,
                                                     commandLine,
                                                     false,
-                                                    0,
+                                                    (int)AppLauncher.ApplWaitMode.NO_WAIT,
                                                     false);
 
                                             ret_val = appLauncherAsUser.RunApplicationNoWait(1);
@@ -157,7 +157,7 @@ namespace DravaVik
                                         }
                                         else
                                         {
-                                            appLauncher = new mAppLauncher(commandLine, 0);
+                                            appLauncher = new mAppLauncher(commandLine, (int)AppLauncher.ApplWaitMode.NO_WAIT);
 
                                             ret_val = appLauncher.RunApplicationNoWait(1);
                                             proc_id = (int)appLauncher.GetSpawnedProcessId();
@@ -399,12 +399,12 @@ namespace DravaVik
             return GetDeviceList(null);
         }
 
-        public DbDeviceList GetDeviceList(string exseeker, string orderBy)
+        public DbDeviceList GetDeviceList(string whereClause, string orderBy)
         {
             try
             {
                 DbDeviceList deviceslist = new DbDeviceList(m_programOptions);
-                deviceslist.LoadDevices(m_dsNetDevices.GetConnection(), exseeker, orderBy);
+                deviceslist.LoadDevices(m_dsNetDevices.GetConnection(), whereClause, orderBy);
                 return deviceslist;
             }
             catch(Exception e)

@@ -47,11 +47,11 @@ namespace TalroLia
 		/// <summary>
 		/// Loads the devices that match a where clause, sorted on a field when one is given
 		/// </summary>
-		public bool LoadDevices(OleDbConnection connection, string exseeker, string orderBy)
+		public bool LoadDevices(OleDbConnection connection, string whereClause, string orderBy)
 		{
 			string sSql = "SELECT " + Constants.SQL_ALL + " FROM " + GalleniaUtils.BracketString(DbDevice.TBL_DEVICES);
-			if(exseeker != null && exseeker.Length > 0)
-				sSql += " WHERE " + exseeker;
+			if(whereClause != null && whereClause.Length > 0)
+				sSql += " WHERE " + whereClause;
 			if(orderBy != null && orderBy.Length > 0)
 				sSql += " ORDER BY " + GalleniaUtils.BracketString(orderBy);
 			return LoadDevicesBySQL(connection, sSql);
