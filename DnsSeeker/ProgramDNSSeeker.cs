@@ -35,7 +35,7 @@ namespace DnsSeeker
                 Log.Log(sHeading);
 
                 SystemDB db = new SystemDB(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-                DnsSeeker seeker = new DnsSeeker(db);
+                new DnsSeeker(db);
             }
             catch (Exception ex)
             {

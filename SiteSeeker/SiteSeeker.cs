@@ -32,7 +32,7 @@ namespace SiteSeeker
 
 				string vamInstallDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 				SystemDB db = new SystemDB(vamInstallDir);
-				SiteEnum seek = new SiteEnum(db);
+				new SiteEnum(db);
 			}
 			catch(Exception e)
 			{
